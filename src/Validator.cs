@@ -16,7 +16,7 @@ namespace Fabric.Internal.Editor.Net
 
         private const string CommonName = "CN=*.crashlytics.com";
 
-        private static bool ValidationCallback(System.Object sender, X509Certificate cert, X509Chain chain,
+        private static bool ValidationCallback(object sender, X509Certificate cert, X509Chain chain,
             SslPolicyErrors errors)
         {
             // Certificates whose subject begins with this name are judged only by fingerprint; the
